@@ -24,7 +24,8 @@ public class SetupTests {
         Metadata metadata;
         using (var input = assembly.GetManifestResourceStream("Metadata.json")) using (var reader = new StreamReader(input))
             metadata = new JavaScriptSerializer().Deserialize<Metadata>(reader.ReadToEnd());
-        Assert.Equal(-1, Version.Parse(metadata.Version).Revision);
+        var version = Version.Parse(metadata.Version);
+        Assert.True(version.Build >= 0 && version.Revision == -1);
         Assert.False(string.IsNullOrEmpty(metadata.Executable));
         using (var brand = assembly.GetManifestResourceStream("Brand.png")) Assert.NotNull(brand);
         using (var xaml = assembly.GetManifestResourceStream("Setup.xaml")) Assert.Equal("Window", XDocument.Load(xaml).Root.Name.LocalName);
