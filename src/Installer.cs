@@ -38,7 +38,7 @@ public sealed class Metadata {
         else if (a.Equals("/currentuser", StringComparison.OrdinalIgnoreCase)) o.CurrentUser = true;
         else if (a == "--reduce-motion") o.ReduceMotion = true;
         else if (a.StartsWith("/D=", StringComparison.OrdinalIgnoreCase))
-        { o.Directory = string.Join(" ", Array.ConvertAll(args, x => x), i, args.Length - i).Substring(3); break; }
+        { o.Directory = string.Join(" ", args, i, args.Length - i).Substring(3); break; }
       }
       if (o.AllUsers && o.CurrentUser) throw new ArgumentException("安装范围参数冲突。");
       return o;
