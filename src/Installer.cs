@@ -1,13 +1,4 @@
 using System;
-using Microsoft.Win32;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Media.Animation;
-using System.Windows.Threading;
-using System.IO;
-using System.IO.Compression;
-using System.Security.Principal;
-using System.Web.Script.Serialization;
 
 namespace TalriLor {
 public sealed class Metadata {
