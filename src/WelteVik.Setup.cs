@@ -75,8 +75,7 @@ namespace TalriLor {
                     if (!ValidParent()) ShowError("安装父进程核验失败。");
                     var ok = ValidParent() && await Install();
                     Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(options.QaReport)));
-                    var serializer = new JavaScriptSerializer();
-                    File.WriteAllText(options.QaReport, serializer.Serialize(new {
+                    File.WriteAllText(options.QaReport, new JavaScriptSerializer().Serialize(new {
                         ok, exitCode = resultCode, directory = installedDirectory, version = meta.Version,
                         existingMachine, elapsedMs = elapsed.ElapsedMilliseconds, message = Find<TextBlock>("ErrorText").Text
                     }));
